@@ -8,14 +8,8 @@ namespace RobotStudio.Services.Systems
     using System.Security.Policy;
     using System.Threading.Tasks;
     using System.Xml.Linq;
-    using ABB.Robotics.RobotStudio;
-    using ABB.Robotics.RobotStudio.Diagnostics;
-    using ABB.Robotics.RobotStudio.Environment;
-    using ABB.Robotics.RobotStudio.Forms;
-    using ABB.Robotics.RobotStudio.GUISupport;
-    using ABB.Robotics.RobotStudio.Properties;
-    using ABB.Robotics.RobotStudio.Stations.Forms;
-    using RobotStudio.Resources;
+    using DRAVEVIO.Robotics.RobotStudio;
+    using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
     using RobotStudio.Services.RobApi;
     using RobotStudio.Services.Systems.Gandalf;
 

@@ -1,5 +1,5 @@
 using System;
-using ABB.Robotics.RIM;
+using DRAVEVIO.Robotics.RIM;
 
 namespace RobotStudio.Services.Systems.Gandalf
 {

@@ -1,8 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using ABB.Robotics.RIM;
-using ABB.Robotics.RobotStudio;
+using DRAVEVIO.Robotics.RIM;
+using DRAVEVIO.Robotics.RobotStudio;
 
 using X = System.Linq.Enumerable;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
-using ABB.Robotics.RIM;
+using DRAVEVIO.Robotics.RIM;
 
 namespace RobotStudio.Services.Systems.Gandalf
 {

@@ -275,7 +275,7 @@ namespace RobotStudio.Services.Systems.Gandalf
                     if (!String.Equals(ConfigurationManager.AppSettings["UseCustomRPKUnpacker"], "false", StringComparison.OrdinalIgnoreCase))
                     {
                         RpkUnpacker.Unpack(packageComponent.FullPath, progress, CancellationToken.None, targetRoot,
-                            noSubDirInSingleDistribution: true,  binaryPlatform: PlatformType.Platform32, installTargetName: targetName).Wait();
+                            genRimData: true, platform: PlatformType.Platform32, targetName: targetName).Wait();
                     }
                     else
                     { 
@@ -336,7 +336,7 @@ namespace RobotStudio.Services.Systems.Gandalf
 
                 var path = (useCustomLoc && !string.IsNullOrWhiteSpace(customDir))
                     ? customDir
-                    : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\ABB Industrial IT\Robotics IT\RobotWare";
+                    : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\DRAVEVIO Industrial IT\Robotics IT\RobotWare";
 
                 var d = new DirectoryInfo(path);
                 if (!d.Exists)

@@ -1,8 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using ABB.Robotics.RIM;
-using ABB.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIO.Robotics.RIM;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using RobotStudio.API.Internal.ExtensionManagement;
 using RobotStudio.Services.RobApi;
 

@@ -4,10 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using ABB.Robotics.RobotStudio;
-using ABB.Robotics.RobotStudio.Diagnostics;
-using ABB.Robotics.TarCs;
-using RobotStudio.API.Controllers;
+using DRAVEVIO.Robotics.RobotStudio;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using RobotStudio.API.Internal.ExtensionManagement;
 using RobotStudio.Services.RobApi;
 

@@ -1,5 +1,5 @@
-using ABB.Robotics.RIM;
-using ABB.Robotics.RobotStudio.Diagnostics;
+using DRAVEVIO.Robotics.RIM;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -185,7 +185,7 @@ namespace RobotStudio.Services.Systems.SystemBuilder
             var media = FindMedia(key.ProgramName, mediaDownloadDir);
 
             // Download the media from connected controller if found
-            if (media == null && mediaDownloadDir != null && connectionForDownload != null && connectionForDownload.ControllerInfo.Type != RobCtrlType.Virtual)
+            if (media == null && mediaDownloadDir != null && connectionForDownload != null && connectionForDownload.ControllerInfo.Type != RobCtrlType.VirtualController)
             {
                 // See if the media exists on controller
                 string mediapoolName = string.Empty;

@@ -6,8 +6,8 @@ namespace RobotStudio.Services.Systems.TemplateSystems
     using System.IO;
     using System.Linq;
     using System.Xml.Linq;
-    using ABB.Robotics.Math;
-    using ABB.Robotics.RIM;
+    using DRAVEVIO.Robotics.Math;
+    using DRAVEVIO.Robotics.RIM;
     using Configuration;
     using RobotStudio.Services.RobApi;
     using RobotStudio.API.Internal;
