@@ -84,7 +84,7 @@ namespace DRAVEVIOInternal.GUISupport
 {
     public static class AppConfiguration
     {
-        public static string LocalAppDataDirectory =>
+        public static string LocalAppDataDirectory { get; } =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DRAVEVIO", "RobotStudio");
 
         /// <summary>

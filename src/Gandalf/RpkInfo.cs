@@ -114,9 +114,9 @@ namespace RobotStudio.Services.Systems.Gandalf
 
         public override int GetHashCode()
         {
-            // Id and Version must be non-null here, unlike in Equals, or hashing throws.
+            // Id must be non-null here; an unreadable version is null and hashes as 0.
             int hash1 = Id.GetHashCode();
-            int hash2 = Version.GetHashCode();
+            int hash2 = Version?.GetHashCode() ?? 0;
             return (hash1 ^ hash2).GetHashCode();
         }
     }
