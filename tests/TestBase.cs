@@ -69,6 +69,17 @@ namespace RobotStudio.Services.Systems.Tests
             return rmf;
         }
 
+        /// <summary>
+        /// Lays RW5 media folders (folder, type, version, signatures) in the media pool; gives the pool.
+        /// </summary>
+        protected string MediaPool(params (string title, string type, string version, int signature)[] medias)
+        {
+            foreach (var m in medias)
+                Write(Path.Combine(RobInstall.MediaPool, m.title + "_" + m.version, "media.xml"),
+                    $"<Media><Title>{m.title}</Title><Type>{m.type}</Type><Version>{m.version}</Version><Signatures><Signature>{m.signature}</Signature></Signatures></Media>");
+            return RobInstall.MediaPool;
+        }
+
         protected static string Payloads = "<rpk_manifest><res>{0}</res></rpk_manifest>";
 
         protected static string License(string serial, string features = "") => $"<license serial='{serial}'>{features}</license>";
