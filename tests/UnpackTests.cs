@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -81,14 +82,15 @@ namespace RobotStudio.Services.Systems.Tests
             MakeRpk(src + "/b.rpk", "broken", ("q1", "T/q1.txt", "vc"));
             MakeRpk(src + "/c.rpk", Payloads, ("r1", "T/r1.txt", "rc"));
             Write(src + "/l.rlf", License("1"));
-            var progress = new List<double>();
+            var progress = new ConcurrentQueue<double>();
 
-            await RpkUnpacker.Unpack(rmf, progress.Add, CancellationToken.None, Tmp + "/out", true, PlatformType.Platform32, "T");
+            await RpkUnpacker.Unpack(rmf, progress.Enqueue, CancellationToken.None, Tmp + "/out", true, PlatformType.Platform32, "T");
 
             Assert.Equal(new[] { "l.rlf", "multi_2.0.0.rmf", longName.Substring(2), "q1.txt" }, Directory.GetFiles(Tmp + "/out/T").Select(Path.GetFileName).OrderBy(f => f));
             Assert.Equal(new[] { "T", "T_db" }, Directory.GetFileSystemEntries(Tmp + "/out").Select(Path.GetFileName).OrderBy(f => f));
             Assert.False(File.Exists(Tmp + "/outside.txt"));
             var sizes = new[] { new FileInfo(src + "/a.rpk").Length, new FileInfo(src + "/b.rpk").Length };
+            Assert.Equal(2, progress.Count);
             Assert.Equal(1.0, progress.Max());
             Assert.Contains(progress.Min(), sizes.Select(s => s / (double)sizes.Sum()));
             Assert.Equal(2, Directory.GetDirectories(Tmp + "/out/T_db").Length);
