@@ -36,7 +36,8 @@ namespace RobotStudio.Services.Systems.Tests
         [Fact]
         public void RW5Gallery_ListsTemplatesOfTheMediaSignatures()
         {
-            var media = new RobotWareInfo(RobInstall.GetAllMedias(MediaPool(("RW", "RobotWare", "5.15", 10))).Single());
+            Media(RobInstall.MediaPool, "RW", "RobotWare", "5.15", 10);
+            var media = new RobotWareInfo(RobInstall.GetAllMedias().Single());
 
             var templates = Templates.GetCompatibleTemplates(media).Single().Systems.Cast<TemplateSystemRW5>().ToList();
 

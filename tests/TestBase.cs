@@ -70,15 +70,11 @@ namespace RobotStudio.Services.Systems.Tests
         }
 
         /// <summary>
-        /// Lays RW5 media folders (folder, type, version, signatures) in the media pool; gives the pool.
+        /// Lays an RW5 media folder, named by its title and version, in parent; gives the folder.
         /// </summary>
-        protected string MediaPool(params (string title, string type, string version, int signature)[] medias)
-        {
-            foreach (var m in medias)
-                Write(Path.Combine(RobInstall.MediaPool, m.title + "_" + m.version, "media.xml"),
-                    $"<Media><Title>{m.title}</Title><Type>{m.type}</Type><Version>{m.version}</Version><Signatures><Signature>{m.signature}</Signature></Signatures></Media>");
-            return RobInstall.MediaPool;
-        }
+        protected static string Media(string parent, string title, string type, string version, int signature) =>
+            Path.GetDirectoryName(Write(Path.Combine(parent, title + "_" + version, "media.xml"),
+                $"<Media><Title>{title}</Title><Type>{type}</Type><Version>{version}</Version><Signatures><Signature>{signature}</Signature></Signatures></Media>"));
 
         protected static string Payloads = "<rpk_manifest><res>{0}</res></rpk_manifest>";
 
