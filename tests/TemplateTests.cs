@@ -88,6 +88,36 @@ namespace RobotStudio.Services.Systems.Tests
             Assert.Equal("", TemplateSystemsGandalf.GetGroupChildType("X1"));
         }
 
+        public class OtherCatalogue : MarshalByRefObject
+        {
+            public string GroupChildType(string dataDirectory, string modelName)
+            {
+                RobotStudio.API.Internal.ApiConfiguration.DataDirectory = dataDirectory;
+                try
+                {
+                    return TemplateSystemsGandalf.GetGroupChildType(modelName);
+                }
+                catch (InvalidOperationException e)
+                {
+                    return e.Message;
+                }
+            }
+        }
+
+        [Fact]
+        public void GroupChildType_RefusesAModelInSeveralGroups()
+        {
+            Write(Tmp + "/Template Systems/TemplateSystemsGandalf.xml", "<Templates><Group childType='Robot'><Template><ModelNames><ModelName>M.*</ModelName>" +
+                "</ModelNames></Template></Group><Group><Template><ModelNames><ModelName>M1|N</ModelName></ModelNames></Template></Group></Templates>");
+
+            InOtherDomain<OtherCatalogue>(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, other =>
+            {
+                Assert.Equal("A model name should not appear in several groups.", other.GroupChildType(Tmp, "M1"));
+                Assert.Equal("Robot", other.GroupChildType(Tmp, "M2"));
+                Assert.Equal("", other.GroupChildType(Tmp, "N"));
+            });
+        }
+
         [Fact]
         public void ConfigurationFiles_ResolveInTheLibraryAndTheRobotWare()
         {

@@ -46,6 +46,23 @@ namespace RobotStudio.Services.Systems.Tests
             return path;
         }
 
+        /// <summary>
+        /// Runs a test step in a fresh application domain, for its own configuration file and statics.
+        /// </summary>
+        protected static void InOtherDomain<T>(string configurationFile, Action<T> step) where T : MarshalByRefObject
+        {
+            var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configurationFile };
+            var domain = AppDomain.CreateDomain(typeof(T).Name, null, setup);
+            try
+            {
+                step((T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
         protected static string UnpackRoot => RpkInstallDelete.UnpackedRPKLocations.First().FullName;
 
         /// <summary>

@@ -57,18 +57,12 @@ namespace RobotStudio.Services.Systems.Tests
             Packed("tool", "Tool", "1.0.0", "", "x.rlf");
             var config = Write(Tmp + "/app.config",
                 "<configuration><appSettings><add key='UseCustomRPKUnpacker' value='False'/></appSettings></configuration>");
-            var domain = AppDomain.CreateDomain("installer", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
-            try
+            InOtherDomain<InstallerRun>(config, run =>
             {
-                var run = (InstallerRun)domain.CreateInstanceAndUnwrap(typeof(InstallerRun).Assembly.FullName, typeof(InstallerRun).FullName);
                 var root = run.Unpack(Packages);
 
                 Assert.Equal(new[] { "tool_1.0.0.rmf", "x.rlf" }, Directory.GetFiles(Path.Combine(root, "Tool_1.0.0")).Select(Path.GetFileName).OrderBy(f => f));
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            });
         }
 
         [Fact]
