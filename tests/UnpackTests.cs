@@ -35,7 +35,7 @@ namespace RobotStudio.Services.Systems.Tests
             Assert.True(File.Exists(Path.Combine(dir, "marker")));
 
             Write(Path.Combine(root, "tool_1.0.0.sentinel"), "");
-            Assert.Empty(await RpkStore.GetAllAsync("tool", "1.0.0").ContinueWith(t => t.Result.Where(r => r.IsUnpacked)));
+            Assert.False((await Find("tool", "1.0.0")).IsUnpacked);
             await RpkInstallDelete.Unpack(await Find("tool", null), null);
             Assert.False(File.Exists(Path.Combine(dir, "marker")));
             Assert.True(File.Exists(Path.Combine(dir, "base.txt")));
