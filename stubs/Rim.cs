@@ -38,14 +38,12 @@ namespace DRAVEVIO.Robotics.RIM
 
     public class ProductInformation
     {
-        private readonly string _manifestPath;
-
         public ProductInformation(string manifestPath)
         {
             var root = XDocument.Load(manifestPath).Root;
             if (root.Name != "product")
                 throw new InvalidDataException("Not a product manifest: " + manifestPath);
-            _manifestPath = manifestPath;
+            ManifestPath = manifestPath;
             Id = (string)root.Attribute("id");
             VersionName = (string)root.Attribute("versionName");
             ProductDescription = (string)root.Attribute("description");
@@ -74,9 +72,9 @@ namespace DRAVEVIO.Robotics.RIM
 
         public IEnumerable<ProductDependencyInfo> ProductDependencyInfo { get; }
 
-        public Stream ProductManifestStream => new MemoryStream(File.ReadAllBytes(_manifestPath));
+        public Stream ProductManifestStream => new MemoryStream(File.ReadAllBytes(ManifestPath));
 
-        internal string ManifestPath => _manifestPath;
+        internal string ManifestPath { get; }
     }
 
     public class FeatureInfo

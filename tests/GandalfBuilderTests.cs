@@ -121,8 +121,7 @@ namespace RobotStudio.Services.Systems.Tests
             await new SystemBuilderGandalf().CreateSystemFromBackupAsync(spec, null);
             Assert.Equal(system.Descendants("Media").Select(m => (string)m.Attribute("path")),
                 XDocument.Load(Tmp + "/Again/system.xml").Descendants("Media").Select(m => (string)m.Attribute("path")));
-            var conn = await RobControllerConnection.Connect((await RobVcFactory.StartVC(Tmp + "/Again")).SystemId);
-            Assert.Equal(RobControllerExecutionState.Running, await conn.Rapid.GetControllerExecutionState());
+            Assert.Equal(RobControllerExecutionState.Running, await StateOfAFreshStart(Tmp + "/Again"));
             Assert.False(Directory.Exists(Tmp + "/Again/RESTORE"));
 
             await new SystemBuilderGandalf().CopySystemAsync(Tmp + "/Again", Tmp + "/Copy");

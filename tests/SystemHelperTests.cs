@@ -20,9 +20,6 @@ namespace RobotStudio.Services.Systems.Tests
 
         private static RobotWareInfo Gandalf(int major, int minor, int build) => new RobotWareInfo(new RpkInfo { Version = new RobMediaVersion(new Version(major, minor, build)) });
 
-        private static async Task<RobControllerExecutionState> StateOfAFreshStart(string systemPath) =>
-            await (await RobControllerConnection.Connect((await RobVcFactory.StartVC(systemPath)).SystemId)).Rapid.GetControllerExecutionState();
-
         [Fact]
         public void GetSystemInfo_ReadsNameAndRobotWare_OrGivesNull()
         {

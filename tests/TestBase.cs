@@ -63,6 +63,12 @@ namespace RobotStudio.Services.Systems.Tests
             }
         }
 
+        /// <summary>
+        /// The execution state of the system's controller when started: a running one is given back as it is.
+        /// </summary>
+        protected static async Task<RobControllerExecutionState> StateOfAFreshStart(string systemPath) =>
+            await (await RobControllerConnection.Connect((await RobVcFactory.StartVC(systemPath)).SystemId)).Rapid.GetControllerExecutionState();
+
         protected static string UnpackRoot => RpkInstallDelete.UnpackedRPKLocations.First().FullName;
 
         /// <summary>
