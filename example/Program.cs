@@ -32,16 +32,21 @@ internal static class Program
         }
         SynchronizationContext.SetSynchronizationContext(new UiContext());
         ExtensionManager.Instance.PackagesDirectory = args[0];
-        Run(Path.GetFullPath(args[1])).Wait();
-        return 0;
+        return Run(args[0], Path.GetFullPath(args[1])).Result;
     }
 
-    private static async Task Run(string systemPath)
+    private static async Task<int> Run(string packagesFolder, string systemPath)
     {
         foreach (var rpk in await GandalfRobotWareManager.GetRobotWaresAsync())
             Console.WriteLine($"RobotWare {rpk.Version} ({(rpk.IsUnpacked ? "unpacked" : "packed")})");
 
-        var robotWare = new RobotWareInfo(await GandalfRobotWareManager.GetLatestGandalfRobotWareAsync());
+        var latest = await GandalfRobotWareManager.GetLatestGandalfRobotWareAsync();
+        if (latest == null)
+        {
+            Console.Error.WriteLine($"No RobotWare is installed in the packages folder {packagesFolder}");
+            return 1;
+        }
+        var robotWare = new RobotWareInfo(latest);
         var templates = TemplateSystems.GetCompatibleTemplates(robotWare).SelectMany(g => g.Systems).ToList();
         foreach (var template in templates)
             Console.WriteLine("Template: " + template);
@@ -52,5 +57,6 @@ internal static class Program
 
         var info = SystemHelper.GetSystemInfo(systemPath);
         Console.WriteLine($"Created system {info.SystemName} with RobotWare {info.RobotWareVersion}");
+        return 0;
     }
 }
