@@ -22,10 +22,10 @@ namespace RobotStudio.Services.Systems.Tests
             Packed("tool", "Tool", "1.0.0", "", "x.rlf");
             var progress = new List<double>();
 
-            var root = await RpkInstallDelete.Unpack(await Find("tool", null), progress.Add);
+            var dir = await RpkInstallDelete.Unpack(await Find("tool", null), progress.Add);
 
-            var dir = Path.Combine(root, "Tool_1.0.0");
-            Assert.Equal(UnpackRoot, root);
+            var root = UnpackRoot;
+            Assert.Equal(Path.Combine(root, "Tool_1.0.0"), dir);
             Assert.Equal(new[] { "base.txt", "tool_1.0.0.rmf", "x.rlf" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f));
             Assert.True(File.Exists(Path.Combine(root, "Tool_1.0.0_db", "product_db.xml")));
             Assert.Equal(new[] { 1.0 }, progress);
@@ -40,14 +40,15 @@ namespace RobotStudio.Services.Systems.Tests
             Assert.False(File.Exists(Path.Combine(dir, "marker")));
             Assert.True(File.Exists(Path.Combine(dir, "base.txt")));
             Assert.False(File.Exists(Path.Combine(root, "tool_1.0.0.sentinel")));
+            Assert.Equal(Path.Combine(Tmp, "t", "N"), await RpkInstallDelete.Unpack(await Find("tool", null), null, Tmp + "/t", "N"));
         }
 
         public class InstallerRun : MarshalByRefObject
         {
-            public string Unpack(string packages)
+            public string Unpack(string packages, string id)
             {
                 ExtensionManager.Instance.PackagesDirectory = packages;
-                return RpkInstallDelete.Unpack(RpkStore.GetAllAsync("tool").Result.Single(), null).Result;
+                return RpkInstallDelete.Unpack(RpkStore.GetAllAsync(id).Result.Single(), null).Result;
             }
         }
 
@@ -55,13 +56,16 @@ namespace RobotStudio.Services.Systems.Tests
         public void Unpack_UsesTheInstallerWhenTheCustomUnpackerIsOff()
         {
             Packed("tool", "Tool", "1.0.0", "", "x.rlf");
+            Packed("broken", "Broken", "1.0.0");
+            Write(Path.Combine(UnpackRoot, "Broken_1.0.0"), "a file where the folder goes");
             var config = Write(Tmp + "/app.config",
                 "<configuration><appSettings><add key='UseCustomRPKUnpacker' value='False'/></appSettings></configuration>");
             InOtherDomain<InstallerRun>(config, run =>
             {
-                var root = run.Unpack(Packages);
+                var dir = run.Unpack(Packages, "tool");
 
-                Assert.Equal(new[] { "tool_1.0.0.rmf", "x.rlf" }, Directory.GetFiles(Path.Combine(root, "Tool_1.0.0")).Select(Path.GetFileName).OrderBy(f => f));
+                Assert.Equal(new[] { "tool_1.0.0.rmf", "x.rlf" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f));
+                Assert.ThrowsAny<Exception>(() => run.Unpack(Packages, "broken"));
             });
         }
 
@@ -77,12 +81,14 @@ namespace RobotStudio.Services.Systems.Tests
             MakeRpk(src + "/c.rpk", Payloads, ("r1", "T/r1.txt", "rc"));
             Write(src + "/l.rlf", License("1"));
             var progress = new ConcurrentQueue<double>();
+            Write(Tmp + "/out/T/q1.txt", "an older and longer q1.txt");
 
             await RpkUnpacker.Unpack(rmf, progress.Enqueue, CancellationToken.None, Tmp + "/out", true, PlatformType.Platform32, "T");
 
             Assert.Equal(new[] { "l.rlf", "multi_2.0.0.rmf", longName.Substring(2), "q1.txt" }, Directory.GetFiles(Tmp + "/out/T").Select(Path.GetFileName).OrderBy(f => f));
             Assert.Equal(new[] { "T", "T_db" }, Directory.GetFileSystemEntries(Tmp + "/out").Select(Path.GetFileName).OrderBy(f => f));
             Assert.False(File.Exists(Tmp + "/outside.txt"));
+            Assert.Equal("q1", File.ReadAllText(Tmp + "/out/T/q1.txt"));
             var sizes = new[] { new FileInfo(src + "/a.rpk").Length, new FileInfo(src + "/b.rpk").Length };
             Assert.Equal(2, progress.Count);
             Assert.Equal(1.0, progress.Max());
@@ -102,7 +108,7 @@ namespace RobotStudio.Services.Systems.Tests
             Assert.Equal(custom, RpkInstallDelete.GetCustomUnpackedPackageLocation());
             Assert.Equal(new[] { UnpackRoot, custom }, RpkInstallDelete.UnpackedRPKLocations.Select(d => d.FullName));
             Options.SetValue("RobotStudio", "Directories.UnpackPacksToCustomLocation", true);
-            Assert.Equal(custom, await RpkInstallDelete.Unpack(await Find("tool", null), null));
+            Assert.Equal(Path.Combine(custom, "Tool_1.0.0"), await RpkInstallDelete.Unpack(await Find("tool", null), null));
             Assert.True((await Find("tool", null)).IsUnpacked);
             RpkInstallDelete.ClearCustomUnpackedPackageLocation();
             Assert.Null(RpkInstallDelete.GetCustomUnpackedPackageLocation());

@@ -13,7 +13,6 @@ using RobotStudio.API.Internal;
 using RobotStudio.API.Internal.ExtensionManagement;
 using DRAVEVIO.Robotics.RobotStudio;
 using System.Configuration;
-using System.Windows.Threading;
 using Microsoft.Win32;
 
 namespace RobotStudio.Services.Systems.Gandalf
@@ -206,7 +205,7 @@ namespace RobotStudio.Services.Systems.Gandalf
 
         /// <summary>
         /// Unpacks each product that has no unpacked copy yet, using its first packed RPK. Returns
-        /// the location from the last unpack performed, or null if every product was already
+        /// the parent folder of the last unpack performed, or null if every product was already
         /// unpacked.
         /// </summary>
         internal static async Task<string> UnpackProductsAsync(IEnumerable<DRAVEVIO.Robotics.RIM.ProductInformation> products, Action<double> progress, Action<string> nextDistribution)
@@ -222,7 +221,7 @@ namespace RobotStudio.Services.Systems.Gandalf
                     var rpk = rpks.First();
 
                     nextDistribution(prod.ProductDescription);
-                    unpackedDir = await Unpack(rpk, progress);
+                    unpackedDir = Path.GetDirectoryName(await Unpack(rpk, progress));
                 }
             }
             return unpackedDir;
@@ -279,7 +278,7 @@ namespace RobotStudio.Services.Systems.Gandalf
                     }
                     else
                     { 
-                        var pim = new ProductInstallationManager(RPKUnpackingDestination.FullName);
+                        var pim = new ProductInstallationManager(targetRoot);
                         var instContext = pim.GetInstallProductContext(productInformation);
                         UnpackInternalAsync(packageComponent, pim, instContext, progress).Wait();
                     }
@@ -287,11 +286,9 @@ namespace RobotStudio.Services.Systems.Gandalf
                     // leaves the folder marked as incomplete.
                     DeleteSentinel(packageComponent);
 
-                    // Returns the default destination root even when targetRoot or targetName were
-                    // given.
-                    return RPKUnpackingDestination.FullName;
+                    return dirname;
                 }
-                finally { unpackMutex.ReleaseMutex(); }
+                finally { unpackMutex.ReleaseMutex(); unpackMutex.Dispose(); }
             });
         }
 
@@ -299,6 +296,7 @@ namespace RobotStudio.Services.Systems.Gandalf
         {
             var unpackKey = Registry.CurrentUser.CreateSubKey(@"Software\DRAVEVIO\Robotics IT\UnpackedDistributionPackages");
             unpackKey.SetValue(null, path);
+            unpackKey.Close();
         }
 
         public static void ClearCustomUnpackedPackageLocation()
@@ -316,10 +314,8 @@ namespace RobotStudio.Services.Systems.Gandalf
             if (unpackKey != null)
             {
                 var dir = unpackKey.GetValue(null) as string;
-                // If a value is found, the method returns before Close, so the key is closed only
-                // when its value is empty.
-                if (!string.IsNullOrEmpty(dir)) return dir;
                 unpackKey.Close();
+                if (!string.IsNullOrEmpty(dir)) return dir;
             }
             return null;
         }
@@ -399,13 +395,13 @@ namespace RobotStudio.Services.Systems.Gandalf
         static async Task UnpackInternalAsync(PackageComponent packageComponent, ProductInstallationManager productInstallationManager, InstallProductContext installContext, Action<double> progress)
         {
             // create a timer so we can poll for install progress. This is only necessary if the consumer has requested progress (i.e. if the progress callback is not null)
-            var timer = new DispatcherTimer();
+            var timer = new System.Timers.Timer();
             if (progress != null)
             {
                 int oldvalue = -1;
                 // Progress is reported only when the percentage changes. For example, a poll value
                 // of 42 is reported as 0.42.
-                timer.Tick += (sender, e) =>
+                timer.Elapsed += (sender, e) =>
                     {
                         var newvalue = productInstallationManager.PollOnInstallationProgress();
                         if (newvalue != oldvalue)
@@ -414,9 +410,8 @@ namespace RobotStudio.Services.Systems.Gandalf
                             oldvalue = newvalue;
                         }
                     };
-                // A DispatcherTimer ticks only on a thread that runs a dispatcher, and the
-                // requested 1 ms interval is limited by the dispatcher.
-                timer.Interval = new TimeSpan((long)TimeSpan.TicksPerMillisecond); // poll every 1ms
+                // Unpack runs this on a pool thread with no dispatcher, so a pool timer polls.
+                timer.Interval = 1; // poll every 1ms
                 timer.Start();
             }
 
@@ -431,9 +426,10 @@ namespace RobotStudio.Services.Systems.Gandalf
             }
             catch(Exception ex)
             {
-                // Install failures are only logged. The caller continues as if unpacking had
-                // succeeded.
+                // Install failures are logged and passed on, so the sentinel stays and the caller
+                // learns that unpacking failed.
                 ApplicationLogger.LogException(ex);
+                throw;
             }
             finally
             {

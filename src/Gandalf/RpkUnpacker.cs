@@ -142,13 +142,14 @@ namespace RobotStudio.Services.Systems.Gandalf
                                     }
                                     // The compressed payload is copied to a temp file first, so
                                     // the outer tar reader is not read from while decompression
-                                    // runs. If extraction throws, the temp file is not deleted.
+                                    // runs. The temp file is deleted when its stream closes, also
+                                    // on cancellation or when extraction throws.
                                     string tempFile = Path.GetTempFileName();
                                     using (var tgzStream = File.OpenWrite(tempFile))
                                     {
                                         rpkReader.Read(tgzStream);
                                     }
-                                    using (var tgzStream = File.OpenRead(tempFile))
+                                    using (var tgzStream = new FileStream(tempFile, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose))
                                     {                      
                                         using (GZipStream zipStream = new GZipStream(tgzStream, CompressionMode.Decompress))
                                         {
@@ -195,7 +196,7 @@ namespace RobotStudio.Services.Systems.Gandalf
                                                         if (!string.IsNullOrEmpty(Path.GetFileName(entryName)))
                                                         {
                                                             //read file contents
-                                                            using (var outStream = File.OpenWrite(entryName))
+                                                            using (var outStream = File.Create(entryName))
                                                             {
                                                                 payloadReader.Read(outStream);
                                                             }
@@ -205,7 +206,6 @@ namespace RobotStudio.Services.Systems.Gandalf
                                             }
                                         }
                                     }
-                                    File.Delete(tempFile);
                                 }
                             }
                         }
