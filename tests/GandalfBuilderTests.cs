@@ -56,7 +56,7 @@ namespace RobotStudio.Services.Systems.Tests
             Assert.True(File.Exists(info.RobotWarePath + "/base.txt"));
             Assert.Equal(new[] { "RobotWare Base", "English", "Motion R1000" }, Features(Tmp + "/Cell1"));
 
-            await new SystemBuilderGandalf().CreateSystemFromTemplateAsync(template, Tmp + "\\Cell2", null, null);
+            await new SystemBuilderGandalf().CreateSystemFromTemplateAsync(template, Tmp + "\\Cell2\\", null, null);
             Assert.Equal(info.RobotWarePath, SystemHelper.GetSystemInfo(Tmp + "/Cell2").RobotWarePath);
             await Assert.ThrowsAsync<ArgumentException>(() => new SystemBuilderGandalf().CreateSystemFromTemplateAsync(template, Tmp + "\\Cell1", null, null));
         }

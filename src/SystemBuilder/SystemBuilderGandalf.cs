@@ -44,9 +44,8 @@ namespace RobotStudio.Services.Systems.SystemBuilder
             // The last non-empty segment is the system name, so a trailing backslash is tolerated:
             // "C:\Sys\Abc\" gives "Abc".
             var systemName = systemPath.Split(new[] { "\\" }, StringSplitOptions.RemoveEmptyEntries).Last();
-            // Only the name's length is cut from the end, so with a trailing backslash the
-            // location keeps part of the name: "C:\Sys\Abc\" gives "C:\Sys\A".
-            var systemLocation = systemPath.Remove(systemPath.Length - systemName.Length);
+            // The name is cut from the end after any trailing backslash: "C:\Sys\Abc\" gives "C:\Sys\".
+            var systemLocation = systemPath.Remove(systemPath.TrimEnd('\\').Length - systemName.Length);
 
             var controllerSystem = new ControllerSystem(systemName, String.Empty);
             PrepareSystem(controllerSystem, options, gandalfRobotWareInfo);
