@@ -102,6 +102,13 @@ namespace RobotStudio.Services.Systems.Tests
                     return e.Message;
                 }
             }
+
+            public string[] GalleryAndBaseFeatures(string dataDirectory)
+            {
+                RobotStudio.API.Internal.ApiConfiguration.DataDirectory = dataDirectory;
+                var template = (TemplateSystemGandalf)Templates.GetCompatibleTemplates(Gandalf(V(7, 0))).Single().Systems.Single();
+                return Names(template.Features.Concat(TemplateSystemsGandalf.GetFeaturesFromBaseTemplate(V(7, 0), "B")));
+            }
         }
 
         [Fact]
@@ -116,6 +123,17 @@ namespace RobotStudio.Services.Systems.Tests
                 Assert.Equal("Robot", other.GroupChildType(Tmp, "M2"));
                 Assert.Equal("", other.GroupChildType(Tmp, "N"));
             });
+        }
+
+        [Fact]
+        public void GalleryAndBaseTemplate_TakeAttributesWithoutAModelName()
+        {
+            Write(Tmp + "/Template Systems/TemplateSystemsGandalf.xml", "<Templates><Group visibleInGallery='true'><Template displayName='T'>" +
+                "<Attribute key='n' value='2*3'/><Feature name='F{n}'/><Inherits baseTemplate='B'/></Template></Group>" +
+                "<BaseTemplates><BaseTemplate name='B'><Attribute key='m' value='x'/><Feature name='G{m}'/></BaseTemplate></BaseTemplates></Templates>");
+
+            InOtherDomain<OtherCatalogue>(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, other =>
+                Assert.Equal(new[] { "F6@1", "Gx@1", "Gx@1" }, other.GalleryAndBaseFeatures(Tmp)));
         }
 
         [Fact]

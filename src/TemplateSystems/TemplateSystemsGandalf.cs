@@ -112,6 +112,8 @@ namespace RobotStudio.Services.Systems.TemplateSystems
 
             if (element == null)
                 return features;
+            // Callers without a model name pass no replacements; Attribute elements still add theirs.
+            replacements = replacements ?? new Dictionary<string, string>();
 
             // non robot specific system level features are only added with the first robot
             if ((element.Attribute("type")?.Value == "system") && (robotNumber != 1))
