@@ -241,11 +241,12 @@ namespace RobotStudio.Services.Systems
         public static bool IsSolutionVc(this RobControllerConnection conn)
         {
             // True only for a virtual controller whose system folder lies under the active
-            // solution folder, compared without regard to case.
+            // solution folder, compared without regard to case; a sibling folder whose name
+            // begins with the solution folder's does not count.
             return (conn != null) &&
                 (conn.ControllerInfo.Type == RobCtrlType.VirtualController) &&
                 (!string.IsNullOrEmpty(Solution.ActiveSolutionFolder)) &&
-                (conn.ControllerInfo.VCSystemPath.StartsWith(Solution.ActiveSolutionFolder, StringComparison.OrdinalIgnoreCase));
+                (conn.ControllerInfo.VCSystemPath.StartsWith(Solution.ActiveSolutionFolder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
         }
     }
 

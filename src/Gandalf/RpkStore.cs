@@ -142,8 +142,9 @@ namespace RobotStudio.Services.Systems.Gandalf
             {
                 var v = Version.Parse(version);
                 // The fourth part is derived from the build number, e.g. 7.10.2034 becomes
-                // 7.10.2034.2.
-                v = new Version(v.Major, v.Minor, v.Build, v.Build / 1000);
+                // 7.10.2034.2; a missing build counts as 0.
+                var build = Math.Max(v.Build, 0);
+                v = new Version(v.Major, v.Minor, build, build / 1000);
 
                 return new RobMediaVersion(v);
             }
