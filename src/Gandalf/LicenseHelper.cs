@@ -4,8 +4,6 @@ using System.Linq;
 using DRAVEVIO.Robotics.RIM;
 using DRAVEVIO.Robotics.RobotStudio;
 
-using X = System.Linq.Enumerable;
-
 namespace RobotStudio.Services.Systems.Gandalf
 {
 	/// <summary>
@@ -96,7 +94,7 @@ namespace RobotStudio.Services.Systems.Gandalf
 		private static string ResolveMissingVirtualLicense(string path)
 		{
 			var rlfFiles = Directory.GetFiles(path, "*.rlf");
-			if (!X.Any(rlfFiles))
+			if (!rlfFiles.Any())
 				return null;
 
 			foreach (string rlfPath in rlfFiles)
@@ -108,7 +106,7 @@ namespace RobotStudio.Services.Systems.Gandalf
 				if ((object)license != null && license.SerialNumber == "VIRTUAL_USE")
 					return rlfPath;
 			}
-			return X.First(rlfFiles);
+			return rlfFiles.First();
 		}
 
 		private static LicenseInformation LoadLicense(string licenseFilePath)

@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using tar_cs;
-using X = System.Linq.Enumerable;
 
 namespace RobotStudio.Services.Systems.Gandalf
 {
@@ -237,7 +236,7 @@ namespace RobotStudio.Services.Systems.Gandalf
                     doc.Save(Path.Combine(rimData, "product_db.xml"));
 
                     XDocument pakdoc = new XDocument(new XElement("package_database",
-                            X.Select(paks, p => new XElement("package",
+                            paks.Select(p => new XElement("package",
                                     new XAttribute("name", Path.GetFileNameWithoutExtension(p.Id).Split(new[] { '_', '-' })[0]),
                                     new XAttribute("version", productInfo.ProductIdentity.Version),
                                     new XElement("installed_datetime", now),
