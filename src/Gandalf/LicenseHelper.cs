@@ -103,7 +103,7 @@ namespace RobotStudio.Services.Systems.Gandalf
 					return rlfPath;
 				// Parsing each candidate may log a corrupt-file warning for non-license files.
 				var license = LoadLicense(rlfPath);
-				if ((object)license != null && license.SerialNumber == "VIRTUAL_USE")
+				if (license != null && license.SerialNumber == "VIRTUAL_USE")
 					return rlfPath;
 			}
 			return rlfFiles.First();

@@ -208,7 +208,7 @@ namespace RobotStudio.Services.Systems.Gandalf
         /// the parent folder of the last unpack performed, or null if every product was already
         /// unpacked.
         /// </summary>
-        internal static async Task<string> UnpackProductsAsync(IEnumerable<DRAVEVIO.Robotics.RIM.ProductInformation> products, Action<double> progress, Action<string> nextDistribution)
+        internal static async Task<string> UnpackProductsAsync(IEnumerable<ProductInformation> products, Action<double> progress, Action<string> nextDistribution)
         {
             string unpackedDir = null;
             foreach (var prod in products)
@@ -406,7 +406,7 @@ namespace RobotStudio.Services.Systems.Gandalf
                         var newvalue = productInstallationManager.PollOnInstallationProgress();
                         if (newvalue != oldvalue)
                         {
-                            progress((double)newvalue / 100.0);
+                            progress(newvalue / 100.0);
                             oldvalue = newvalue;
                         }
                     };

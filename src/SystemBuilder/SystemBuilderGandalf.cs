@@ -247,7 +247,7 @@ namespace RobotStudio.Services.Systems.SystemBuilder
         private void AddOptionsFromBackup(string backupPath, ControllerSystem controllerSystem)
         {
             var rsfDoc = XDocument.Load(Path.Combine(backupPath, @"BACKINFO\controller.rsf"));
-            var products = rsfDoc.Descendants("Product").Select(p => p);
+            var products = rsfDoc.Descendants("Product");
             var settingsManager = new SettingsManager();
             settingsManager.AddLicense(controllerSystem.GetLicenses());
             settingsManager.AddProduct(controllerSystem.GetProducts());
@@ -259,7 +259,7 @@ namespace RobotStudio.Services.Systems.SystemBuilder
         private void SelectOptions(XElement product, SettingsManager settingsManager)
         {
             var features = new List<Feature>();
-            var featureNodes = product.Descendants("Setting").Select(s => s);
+            var featureNodes = product.Descendants("Setting");
             foreach (var option in featureNodes)
             {
                 var featureId = option.Attribute("id").Value;

@@ -163,7 +163,7 @@ namespace RobotStudio.Services.Systems.TemplateSystems
                         {
                             var overridesAttr = e.Attribute("overrides");
                             if (overridesAttr != null)
-                                overrides.AddRange(overridesAttr.Value.Split(new[] { ';' }).Select(f => TemplateSystemsGandalf.EvalReplacements(f, replacements)));
+                                overrides.AddRange(overridesAttr.Value.Split(new[] { ';' }).Select(f => EvalReplacements(f, replacements)));
                         }
                     }
                 }
