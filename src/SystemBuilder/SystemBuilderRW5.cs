@@ -248,9 +248,7 @@ namespace RobotStudio.Services.Systems.SystemBuilder
                     }
                     else
                     {
-                        // Assigning Attributes in the initializer changes the file on disk. The
-                        // object itself is not needed afterwards.
-                        var attributes = new FileInfo(filePath) {Attributes = FileAttributes.Normal};
+                        new FileInfo(filePath).Attributes = FileAttributes.Normal;
                     }
                 }
             }

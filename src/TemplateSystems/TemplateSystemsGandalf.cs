@@ -226,8 +226,7 @@ namespace RobotStudio.Services.Systems.TemplateSystems
 
             Dictionary<string, string> replacements;
             var element = GetTemplateFromModelName(modelName, out replacements);
-            var features = GetFeatures(rwVersion, element, p, replacements, overrides, robotNumber, multiplicity);
-            return features;
+            return GetFeatures(rwVersion, element, p, replacements, overrides, robotNumber, multiplicity);
         }
 
         public static bool ModelHasTemplate(RobMediaVersion rwVersion, string modelName)
@@ -306,8 +305,7 @@ namespace RobotStudio.Services.Systems.TemplateSystems
 
         private static bool ModelNameMatch(string pattern, string name)
         {
-            Dictionary<string, string> replacements;
-            return RegexHelper.Match(pattern, name, out replacements);
+            return RegexHelper.Match(pattern, name, out _);
         }
     }
 }
