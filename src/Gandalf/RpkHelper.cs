@@ -210,7 +210,7 @@ namespace RobotStudio.Services.Systems.Gandalf
         /// </summary>
         internal static async Task<string> UnpackProductsAsync(IEnumerable<ProductInformation> products, Action<double> progress, Action<string> nextDistribution)
         {
-            string unpackedDir = null;
+            string unpackParent = null;
             foreach (var prod in products)
             {
                 var unpacked = await RpkStore.FindUnpackedAsync(prod.Id, prod.ProductIdentity.Version);
@@ -221,10 +221,10 @@ namespace RobotStudio.Services.Systems.Gandalf
                     var rpk = rpks.First();
 
                     nextDistribution(prod.ProductDescription);
-                    unpackedDir = Path.GetDirectoryName(await Unpack(rpk, progress));
+                    unpackParent = Path.GetDirectoryName(await Unpack(rpk, progress));
                 }
             }
-            return unpackedDir;
+            return unpackParent;
         }
 
         public static Task<string> Unpack(RpkInfo rpk, Action<double> progress, string targetRoot = null, string targetName = null)

@@ -154,13 +154,13 @@ namespace RobotStudio.Services.Systems.SystemBuilder
         {
             // Features are inserted in rounds; one that needs another not yet set is retried in
             // the next round until a round inserts nothing.
-            var inserted = new List<Feature>(features);
-            bool done;
+            var remaining = new List<Feature>(features);
+            bool insertedAny;
             do
             {
-                done = false;
+                insertedAny = false;
                 var couldNotInsert = false;
-                foreach (var feature in inserted.ToArray())
+                foreach (var feature in remaining.ToArray())
                 {
                     switch (settingsManager.SetFeature(feature).Status)
                     {
@@ -175,14 +175,14 @@ namespace RobotStudio.Services.Systems.SystemBuilder
                             throw new Exception("Feaure " + feature.FeatureId + " can not be selected more times than defined in the license");
 
                     }
-                    inserted.Remove(feature);
-                    done = true;
+                    remaining.Remove(feature);
+                    insertedAny = true;
                 }
                 // A round that only met missing constraints ends the loop by throwing with the
                 // first feature left.
-                if (couldNotInsert && !done)
-                    throw new Exception("Feaure " + inserted.First().FeatureId + " is requiring more features.");
-            } while (done);
+                if (couldNotInsert && !insertedAny)
+                    throw new Exception("Feaure " + remaining.First().FeatureId + " is requiring more features.");
+            } while (insertedAny);
         }
 
         public static bool IsGandalfBackup(string backupPath)

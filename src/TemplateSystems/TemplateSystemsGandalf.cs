@@ -214,7 +214,7 @@ namespace RobotStudio.Services.Systems.TemplateSystems
             return GetFeatures(rwVersion, element, includeInheritedFeatures, replacements, null, robotNumber, 1);
         }
 
-        public static IEnumerable<Feature> GetFeaturesFromTemplate(RobMediaVersion rwVersion, IEnumerable<string> mechGroup, bool p, int robotNumber, IList<string> overrides)
+        public static IEnumerable<Feature> GetFeaturesFromTemplate(RobMediaVersion rwVersion, IEnumerable<string> mechGroup, bool includeInheritedFeatures, int robotNumber, IList<string> overrides)
         {
             // All entries of the mechanical group must name the same model; their count becomes
             // the multiplicity used to select features.
@@ -226,7 +226,7 @@ namespace RobotStudio.Services.Systems.TemplateSystems
 
             Dictionary<string, string> replacements;
             var element = GetTemplateFromModelName(modelName, out replacements);
-            return GetFeatures(rwVersion, element, p, replacements, overrides, robotNumber, multiplicity);
+            return GetFeatures(rwVersion, element, includeInheritedFeatures, replacements, overrides, robotNumber, multiplicity);
         }
 
         public static bool ModelHasTemplate(RobMediaVersion rwVersion, string modelName)
@@ -291,12 +291,12 @@ namespace RobotStudio.Services.Systems.TemplateSystems
         /// </summary>
         private static XElement GetTemplateFromModelName(string modelName, out Dictionary<string, string> replacements)
         {
-            foreach (var templateGroup in _templates.Element("Templates").Elements("Group").Elements("Template"))
+            foreach (var template in _templates.Element("Templates").Elements("Group").Elements("Template"))
             {
-                foreach (var modelNameAttr in templateGroup.Element("ModelNames").Elements())
+                foreach (var templateModelName in template.Element("ModelNames").Elements())
                 {
-                    if (RegexHelper.Match(modelNameAttr.Value, modelName, out replacements))
-                        return templateGroup;
+                    if (RegexHelper.Match(templateModelName.Value, modelName, out replacements))
+                        return template;
                 }
             }
             replacements = null;
