@@ -3,9 +3,6 @@ namespace RobotStudio.Services.Systems
     using System;
     using System.IO;
     using System.Linq;
-    using System.Runtime.CompilerServices;
-    using System.Runtime.Versioning;
-    using System.Security.Policy;
     using System.Threading.Tasks;
     using System.Xml.Linq;
     using DRAVEVIO.Robotics.RobotStudio;

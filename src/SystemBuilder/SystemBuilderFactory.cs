@@ -1,4 +1,3 @@
-using System.Security.AccessControl;
 using RobotStudio.Services.RobApi;
 using RobotStudio.Services.Systems.TemplateSystems;
 
